@@ -1,0 +1,2 @@
+namespace Garbeza.Sdk;
+public enum ControlSnapshotSource { Primary, GitHubFallback, CachedOffline }

@@ -1,0 +1,10 @@
+using System.Formats.Tar;
+using System.Security.Cryptography;
+using Garbeza.Core;
+
+namespace Garbeza.Sdk;
+
+public interface IUpdateInstaller
+{
+    Task InstallAsync(ReleaseManifest release, Stream package, CancellationToken cancellationToken = default);
+}
