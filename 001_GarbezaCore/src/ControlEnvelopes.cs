@@ -43,3 +43,14 @@ public sealed record ReleaseManifest(
     [property: JsonPropertyName("fallbackDownloadUrl")] string? FallbackDownloadUrl = null,
     [property: JsonPropertyName("fallbackDownloadUrls")] IReadOnlyList<string>? FallbackDownloadUrls = null,
     [property: JsonPropertyName("androidPackage")] AndroidReleaseMetadata? AndroidPackage = null);
+
+public sealed record AnnouncementView(
+    [property: JsonPropertyName("id")] Guid Id,
+    [property: JsonPropertyName("title")] string Title,
+    [property: JsonPropertyName("body")] string Body,
+    [property: JsonPropertyName("severity")] AnnouncementSeverity Severity,
+    [property: JsonPropertyName("display")] AnnouncementDisplay Display);
+
+public sealed record AndroidReleaseMetadata(
+    [property: JsonPropertyName("packageName")] string PackageName,
+    [property: JsonPropertyName("versionCode")] long VersionCode);

@@ -87,6 +87,63 @@ public sealed partial class GarbezaClient
         return (await SyncWithSourceAsync(runtime, cancellationToken)).Snapshot;
     }
 
+    /// <summary>
+    /// The primary server first; only when it is unavailable, each fallback mirror in order; when
+    /// no mirror answers, the cached snapshot. Every other failure propagates.
+    /// </summary>
+    public async Task<ControlSyncResult> SyncWithSourceAsync(
+        ClientRuntime runtime,
+        CancellationToken cancellationToken = default)
+    {
+        var activation = await _cache.ReadAsync<ActivateClientResponse>(ActivationCacheKey, cancellationToken)
+            ?? throw new InvalidOperationException("The client must be activated first.");
+        // A fresh nonce ties the signed snapshot to this one request, as in ChallengeConnectivityAsync.
+        var nonce = Base64Url.Encode(RandomNumberGenerator.GetBytes(24));
+        try
+        {
+            var response = await SendAsync<ClientSyncRequest, ClientSyncResponse>(
+                HttpMethod.Post,
+                ClientOperationPath("sync"),
+                new()
+                {
+                    InstallationId = activation.InstallationId,
+                    ClientVersion = runtime.Version,
+                    OperatingSystem = runtime.OperatingSystem,
+                    Architecture = runtime.Architecture,
+                    Channel = _options.Channel,
+                    Receipt = activation.Receipt,
+                    Nonce = nonce
+                },
+                cancellationToken);
+            var snapshot = _verifier.Verify(response.Snapshot, response.Certificate,
+                "client-sync", nonce, DateTimeOffset.UtcNow);
+            ValidateSnapshotTarget(snapshot, runtime);
+            await _cache.WriteAsync(
+                SnapshotCacheKey,
+                new CachedControlSnapshot(response.Snapshot, response.Certificate, DateTimeOffset.UtcNow),
+                cancellationToken);
+            await UpdateFallbackSourcesAsync(snapshot, cancellationToken);
+            return new(snapshot, ControlSnapshotSource.Primary);
+        }
+        catch (Exception exception) when (IsSourceUnavailable(exception))
+        {
+        }
+
+        foreach (var fallbackBaseAddress in await ResolveFallbackSourcesAsync(cancellationToken))
+        {
+            try
+            {
+                return new(
+                    await GetGitHubFallbackSnapshotAsync(runtime, fallbackBaseAddress, cancellationToken),
+                    ControlSnapshotSource.GitHubFallback);
+            }
+            catch (Exception exception) when (IsFallbackFailure(exception))
+            {
+            }
+        }
+        return new(await GetOfflineSnapshotAsync(runtime, cancellationToken), ControlSnapshotSource.CachedOffline);
+    }
+
     public async Task<ClientHeartbeatResponse> HeartbeatAsync(
         ClientRuntime runtime,
         CancellationToken cancellationToken = default)

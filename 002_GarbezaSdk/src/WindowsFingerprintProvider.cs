@@ -37,7 +37,7 @@ public sealed class WindowsFingerprintProvider : IFingerprintProvider
         // If every trait is empty, the empty string is hashed and still yields a 64-character hex
         // value.
         var fingerprint = Hash(string.Join("\n", material));
-        return Task.FromResult(new FingerprintResult(FingerprintKind.WindowsV1, 1, fingerprint, raw));
+        return Task.FromResult(new FingerprintResult(FingerprintKind.Native, 1, fingerprint, raw));
     }
 
     /// <summary>
