@@ -125,7 +125,7 @@ public sealed partial class GarbezaClient
             await UpdateFallbackSourcesAsync(snapshot, cancellationToken);
             return new(snapshot, ControlSnapshotSource.Primary);
         }
-        catch (Exception exception) when (IsSourceUnavailable(exception))
+        catch (Exception exception) when (IsSourceUnavailable(exception) && !cancellationToken.IsCancellationRequested)
         {
         }
 
@@ -137,7 +137,7 @@ public sealed partial class GarbezaClient
                     await GetGitHubFallbackSnapshotAsync(runtime, fallbackBaseAddress, cancellationToken),
                     ControlSnapshotSource.GitHubFallback);
             }
-            catch (Exception exception) when (IsFallbackFailure(exception))
+            catch (Exception exception) when (IsFallbackFailure(exception) && !cancellationToken.IsCancellationRequested)
             {
             }
         }
@@ -311,7 +311,9 @@ public sealed partial class GarbezaClient
             catch (Exception exception) when (
                 exception is HttpRequestException
                 or TaskCanceledException
-                or CryptographicException)
+                or CryptographicException
+                or IOException
+                && !cancellationToken.IsCancellationRequested)
             {
                 failure = exception;
             }
@@ -596,10 +598,15 @@ public sealed partial class GarbezaClient
         DateTimeOffset now)
     {
         // When there is no cached primary snapshot, or its grace period is over, a fallback
-        // snapshot is always downgraded to "restricted". A fallback alone can therefore never
-        // grant full access, and its ban expiry is cleared because "restricted" is not a ban.
+        // snapshot is capped at "restricted". A fallback alone can therefore never grant full
+        // access, and its ban expiry is cleared because "restricted" is not a ban. A fallback
+        // "deny" is already stricter, so it stands with its own reason and ban expiry.
         if (cached is null || now > cached.Value.Envelope.ExpiresAt.AddSeconds(cached.Value.Snapshot.OfflineGraceSeconds))
         {
+            if (DecisionSeverity(fallback.Decision) == 3)
+            {
+                return fallback;
+            }
             return fallback with
             {
                 Decision = "restricted",

@@ -57,8 +57,12 @@ public sealed class WindowsFingerprintProvider : IFingerprintProvider
     [SupportedOSPlatform("windows")]
     private static string? ReadMachineGuid()
     {
-        // A missing key or a non-string value gives null, which omits this trait.
-        using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
+        // A missing key or a non-string value gives null, which omits this trait. The 64-bit view
+        // holds the value on 64-bit Windows, so a 32-bit build reads it there too; 32-bit Windows
+        // has only the one view.
+        using var hive = Microsoft.Win32.RegistryKey.OpenBaseKey(
+            Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
+        using var key = hive.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
         return key?.GetValue("MachineGuid") as string;
     }
 }

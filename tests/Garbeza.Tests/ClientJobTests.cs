@@ -1,6 +1,7 @@
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using Garbeza.Core;
 using Garbeza.Sdk;
@@ -90,6 +91,29 @@ public sealed class ClientJobTests : IDisposable
         Assert.Equal(ControlSnapshotSource.GitHubFallback, result.Source);
         Assert.Equal(("restricted", "github_fallback_without_recent_primary_policy"), (result.Snapshot.Decision, result.Snapshot.Reason));
         Assert.StartsWith("fallback:", (await client.GetLatestVerifiedSourceSnapshotAsync())!.Envelope.Nonce);
+    }
+
+    [Fact]
+    public async Task Mirror_deny_without_a_cached_primary_snapshot_stays_deny_with_its_ban_expiry()
+    {
+        var client = await _standIn.ActivatedClient(new Uri(StandIn.Mirror));
+        var (application, environment) = (_standIn.Settings["ApplicationId"]!, _standIn.Settings["EnvironmentId"]!);
+        var (now, banExpiry) = (DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(3));
+        using var root = ECDsa.Create();
+        root.ImportFromPem(_standIn.Settings["RootSigningKeyPem"]);
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var snapshot = SignedEnvelope.Create("client-sync", $"fallback:{application}:{environment}:stable:linux:x64", now, now.AddHours(1), "mirror",
+            new ControlSnapshot("deny", "environment_closed", banExpiry, false, 86400, "restricted", 900, null, []), key);
+        var bundle = new GitHubFallbackBundle(application, environment, "stable", "linux", "x64", snapshot,
+            OperationalKeyCertificate.Create("mirror", key, ["client-sync"], now.AddMinutes(-5), now.AddDays(1), root));
+        _standIn.Intercept = request => IsPrimary(request)
+            ? Unavailable("throw")
+            : Task.FromResult<HttpResponseMessage?>(Respond(HttpStatusCode.OK, JsonSerializer.Serialize(bundle, JsonDefaults.Options), "application/json"));
+
+        var result = await client.SyncWithSourceAsync(_standIn.Runtime);
+
+        Assert.Equal(ControlSnapshotSource.GitHubFallback, result.Source);
+        Assert.Equal(("deny", banExpiry), (result.Snapshot.Decision, result.Snapshot.BanExpiresAt));
     }
 
     [Fact]
@@ -225,14 +249,23 @@ public sealed class ClientJobTests : IDisposable
     }
 
     [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public async Task Download_moves_on_from_a_missing_or_wrong_first_source_and_keeps_only_the_good_bytes(bool wrongBytes)
+    [InlineData("missing")]
+    [InlineData("wrong")]
+    [InlineData("reset")]
+    public async Task Download_moves_on_from_a_missing_wrong_or_reset_first_source_and_keeps_only_the_good_bytes(string firstFailure)
     {
         var client = await _standIn.ActivatedClient();
         var release = (await client.SyncAsync(_standIn.Runtime)).Release!;
         var older = (await client.GetReleaseHistoryAsync(_standIn.Runtime)).Single(item => item.Version == "1.0.0");
-        var firstSource = wrongBytes ? $"packages/{older.Id}" : $"packages/{Guid.NewGuid()}";
+        var firstSource = firstFailure switch
+        {
+            "wrong" => $"packages/{older.Id}",
+            "reset" => "packages/reset",
+            _ => $"packages/{Guid.NewGuid()}"
+        };
+        _standIn.Intercept = request => Task.FromResult(request.RequestUri!.AbsolutePath == "/packages/reset"
+            ? new HttpResponseMessage { Content = new StreamContent(new ResetBody()) }
+            : null);
         using var destination = new MemoryStream();
 
         await client.DownloadAndVerifyAsync(release with { DownloadUrl = firstSource, FallbackDownloadUrl = release.DownloadUrl }, destination);
@@ -253,6 +286,14 @@ public sealed class ClientJobTests : IDisposable
         _standIn.Intercept = _ => Task.FromResult<HttpResponseMessage?>(Respond(HttpStatusCode.BadGateway, "<html>bad gateway</html>", "text/html"));
         var unstructured = await Assert.ThrowsAsync<GarbezaApiException>(() => _standIn.Client().GetReleaseHistoryAsync(_standIn.Runtime));
         Assert.Equal((502, "INTERNAL_ERROR", true), (unstructured.StatusCode, unstructured.Code, unstructured.IsUnstructuredResponse));
+    }
+
+    /// <summary>
+    /// A response body whose connection is reset on the first read.
+    /// </summary>
+    private sealed class ResetBody : MemoryStream
+    {
+        public override int Read(byte[] buffer, int offset, int count) => throw new IOException("Connection reset by peer.");
     }
 
     private sealed class ListProgress(List<PackageDownloadProgress> reports) : IProgress<PackageDownloadProgress>
