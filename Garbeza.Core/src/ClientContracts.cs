@@ -1,6 +1,4 @@
-using System;
 using System.Text.Json.Serialization;
-using Garbeza.Core;
 namespace Garbeza.Core;
 /// <summary>
 /// The snapshot travels with the certificate of the key that signed it, so a client can check the

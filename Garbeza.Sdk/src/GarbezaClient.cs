@@ -1,4 +1,4 @@
-using System.ComponentModel.DataAnnotations;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
@@ -340,7 +340,7 @@ public sealed partial class GarbezaClient
         using var hasher = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         var buffer = new byte[128 * 1024];
         long size = 0;
-        var lastProgressReportAt = System.Diagnostics.Stopwatch.GetTimestamp();
+        var lastProgressReportAt = Stopwatch.GetTimestamp();
         int read;
         while ((read = await source.ReadAsync(buffer, cancellationToken)) > 0)
         {
@@ -351,11 +351,11 @@ public sealed partial class GarbezaClient
             // 120 ms have passed since the last report. On a fast link this caps reports at about
             // eight per second, yet the final 100% report still goes out.
             if (size == release.PackageSize
-                || System.Diagnostics.Stopwatch.GetElapsedTime(lastProgressReportAt)
+                || Stopwatch.GetElapsedTime(lastProgressReportAt)
                     >= TimeSpan.FromMilliseconds(120))
             {
                 progress?.Report(new(sourceIndex, sourceCount, size, release.PackageSize));
-                lastProgressReportAt = System.Diagnostics.Stopwatch.GetTimestamp();
+                lastProgressReportAt = Stopwatch.GetTimestamp();
             }
         }
         var digest = Convert.ToHexString(hasher.GetHashAndReset()).ToLowerInvariant();

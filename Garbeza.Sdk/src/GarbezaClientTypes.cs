@@ -1,8 +1,5 @@
 using Garbeza.Core;
-using Microsoft.Win32;
-using System.IO.Compression;
-using System.Net.Http.Json;
-using System.Runtime.InteropServices;
+using System.ComponentModel.DataAnnotations;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -14,15 +11,15 @@ namespace Garbeza.Sdk;
 internal readonly record struct ValidatedCachedSnapshot(SignedEnvelope Envelope, ControlSnapshot Snapshot);
 
 public sealed class GarbezaClientOptions {
-    [System.ComponentModel.DataAnnotations.Required]
+    [Required]
     public required Uri BaseAddress { get; init; }
-    [System.ComponentModel.DataAnnotations.Required]
+    [Required]
     public required string ApiId { get; init; }
-    [System.ComponentModel.DataAnnotations.Required]
+    [Required]
     public required string ApplicationId { get; init; }
-    [System.ComponentModel.DataAnnotations.Required]
+    [Required]
     public required string EnvironmentId { get; init; }
-    [System.ComponentModel.DataAnnotations.Required]
+    [Required]
     public required string RootPublicKey { get; init; }
     public string Channel { get; init; } = "stable";
     /// <summary>
@@ -41,7 +38,7 @@ public sealed record PackageDownloadProgress(int SourceIndex, int SourceCount, l
 public sealed record ControlSyncResult(ControlSnapshot Snapshot, ControlSnapshotSource Source);
 
 public sealed class SignedControlVerifier {
-    private TimeSpan _clockSkew;
+    private readonly TimeSpan _clockSkew;
     private readonly ECDsa _rootKey;
 
     public SignedControlVerifier(string rootPublicKey, TimeSpan clockSkew) {

@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace Garbeza.Sdk;
 
 public interface IGarbezaCache

@@ -1,5 +1,3 @@
-using System.Formats.Tar;
-using System.Security.Cryptography;
 using Garbeza.Core;
 
 namespace Garbeza.Sdk;

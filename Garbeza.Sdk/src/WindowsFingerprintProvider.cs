@@ -3,6 +3,7 @@ using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Text;
 using Garbeza.Core;
+using Microsoft.Win32;
 
 namespace Garbeza.Sdk;
 
@@ -60,8 +61,7 @@ public sealed class WindowsFingerprintProvider : IFingerprintProvider
         // A missing key or a non-string value gives null, which omits this trait. The 64-bit view
         // holds the value on 64-bit Windows, so a 32-bit build reads it there too; 32-bit Windows
         // has only the one view.
-        using var hive = Microsoft.Win32.RegistryKey.OpenBaseKey(
-            Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
+        using var hive = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
         using var key = hive.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
         return key?.GetValue("MachineGuid") as string;
     }

@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Garbeza.Core;
 using Garbeza.Sdk;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
