@@ -381,8 +381,8 @@ public sealed partial class GarbezaClient
             EscapePathSegment(_options.ApplicationId),
             EscapePathSegment(_options.EnvironmentId),
             EscapePathSegment(_options.Channel),
-            EscapePathSegment(runtime.OperatingSystem.ToLowerInvariant()),
-            EscapePathSegment(runtime.Architecture.ToLowerInvariant()),
+            EscapePathSegment(runtime.OperatingSystem),
+            EscapePathSegment(runtime.Architecture),
             "latest.json");
         var uri = new Uri(fallbackBaseAddress, path);
         var bundle = await _httpClient.GetFromJsonAsync<GitHubFallbackBundle>(
